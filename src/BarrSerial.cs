@@ -107,9 +107,8 @@ namespace BarracudaRDS {
             this.RT_Flag = 0;
             this.AB_Flag = 0;
             this.OutputLevel = 0x0F;
-            // GetBytes returns an array of the string's length rather than 64, so the packet built
-            // from these defaults differs in length from a parsed one.
-            this.RadioText = System.Text.Encoding.Default.GetBytes("RDS Coder \"YES_RDS\" ver.4.01 www.rds-encoder.example\x0D");
+            this.RadioText = new byte[64];
+            System.Text.Encoding.Default.GetBytes("RDS Coder \"YES_RDS\" ver.4.01 www.rds-encoder.example\x0D").CopyTo(this.RadioText, 0);
 
             this.LenRadioText = 0x00;
             this.TimeChange = 0x02;
