@@ -359,7 +359,7 @@ namespace BarracudaRDS {
 
         /// <summary>
         /// Reads a .bin file: the first 8 bytes are returned as the header text, and the remainder
-        /// is appended to firmware. Returns empty if the dialog is cancelled.
+        /// replaces what firmware held. Returns empty if the dialog is cancelled.
         /// </summary>
         public string FirmwareRead() {
             byte[] firmwareHeader = null;
@@ -379,6 +379,7 @@ namespace BarracudaRDS {
                         firmwareHeader = reader.ReadBytes(8);
                         // ReadBytes stops at end of file, so asking for the full length reads
                         // what's left after the header.
+                        firmware.Clear();
                         firmware.AddRange(reader.ReadBytes((int)myStream.Length));
                     }
                     myStream.Close();
@@ -425,8 +426,7 @@ namespace BarracudaRDS {
                         MessageBox.Show("Ошибка записи.", "Ошибка обновления", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return;
                     }
-                    // Shows the block's starting offset, so the bar never quite reaches Maximum.
-                    UpdProgr.Value = i;
+                    UpdProgr.Value = Math.Min(i + 2 * 256 + 16, firmware.Count);
                 }
                 BLTCPanswer = TransmitPacket(CommType.INIT_FIRMWARE, " ");
                 if ((byte)BLTCPanswer[0] != (byte)StatusType.ACK) {
