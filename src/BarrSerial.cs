@@ -71,7 +71,9 @@ namespace BarracudaRDS {
         public byte[] SerialRead() {
             int BytesInBuff = port.BytesToRead;
             byte[] bufferArr = new byte[BytesInBuff];
-            port.Read(bufferArr, 0, BytesInBuff);
+            // Mono's Read waits for data even when asked for no bytes, so nothing is read then.
+            if (BytesInBuff > 0)
+                port.Read(bufferArr, 0, BytesInBuff);
             return bufferArr;
         }
 

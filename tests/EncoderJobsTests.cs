@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 using BarracudaRDS.Stubs;
@@ -72,6 +73,9 @@ namespace BarracudaRDS.Tests {
 
             BarrSerial serial = new BarrSerial();
             Assert.True(serial.SerialInit(EncoderStandIn.PortPath));
+            Task<byte[]> nothingYet = Task.Run(() => serial.SerialRead());
+            Assert.True(nothingYet.Wait(2000), "SerialRead waits when nothing came");
+            Assert.Empty(nothingYet.Result);
             serial.RDSStructInit();
             serial.PI_Code = 0x1234;
             byte[] packet = serial.RDSMessageForm();
