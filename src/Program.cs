@@ -9,7 +9,7 @@ namespace BarracudaRDS {
         [STAThread]
         static void Main() {
             Application.EnableVisualStyles();
-            Application.Run(new Form());
+            Application.Run(new MainForm());
         }
     }
 }
