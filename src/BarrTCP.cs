@@ -253,8 +253,10 @@ namespace BarracudaRDS {
                 while (true) {
                     if (client.Available > 0)
                         break;
-                    if (DateTime.Now.Subtract(aTime).TotalSeconds > 5)
+                    if (DateTime.Now.Subtract(aTime).TotalSeconds > 5) {
+                        client.Close();
                         throw new Exception("The coder did not respond at the specified time");
+                    }
                     System.Threading.Thread.Sleep(10);
                 }
 
@@ -272,10 +274,12 @@ namespace BarracudaRDS {
             }
             catch (SocketException e) {
                 MessageBox.Show(e.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Array.Clear(TCPPacket.RXBuffer, 0, TCPPacket.RXBuffer.Length);
                 return TCPPacket.RXBuffer;
             }
             catch (Exception e) {
                 MessageBox.Show(e.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Array.Clear(TCPPacket.RXBuffer, 0, TCPPacket.RXBuffer.Length);
                 return TCPPacket.RXBuffer;
             }
         }
@@ -322,8 +326,8 @@ namespace BarracudaRDS {
                 Thread.Sleep(1000);
 
                 byte[] data = new byte[client.ReceiveBufferSize];
-                stream.Read(data, 0, client.ReceiveBufferSize);     // Reading data from stream
-                string message = Encoding.UTF8.GetString(data);
+                int count = stream.Read(data, 0, client.ReceiveBufferSize);     // Reading data from stream
+                string message = Encoding.UTF8.GetString(data, 0, count);
 
                 stream.Close();
                 client.Close();
@@ -395,14 +399,15 @@ namespace BarracudaRDS {
 
         /// <summary>
         /// Erases flash, sends firmware in 528-byte blocks, then asks the device to start it. The
-        /// first reply byte is compared with StatusType codes; an empty reply throws
-        /// IndexOutOfRangeException.
+        /// first reply byte is compared with StatusType codes; an empty reply (no answer) stops it.
         /// </summary>
         public void FirmwareUpdater(ProgressBar UpdProgr) {
             string BLTCPanswer = "";
             byte test;
             ASCIIEncoding tmpEnc = new ASCIIEncoding();
             BLTCPanswer = TransmitPacket(CommType.ERASE_SECTOR, " ");
+            if (BLTCPanswer.Length == 0)
+                return;
             test = (byte)BLTCPanswer[0];
             if (test == (byte)StatusType.FLASH_ERASE_ERROR) {
                 MessageBox.Show("Ошибка стирания памяти.\nКод - " + ((byte)BLTCPanswer[0]).ToString(), "Ошибка обновления", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -417,6 +422,8 @@ namespace BarracudaRDS {
                     else {
                         BLTCPanswer = TransmitPacket(CommType.SEND_BLOCK, firmware.GetRange(i, firmware.Count - i).ToArray());
                     }
+                    if (BLTCPanswer.Length == 0)
+                        return;
                     test = (byte)BLTCPanswer[0];
                     if (test == (byte)StatusType.CRC_ERROR) {
                         MessageBox.Show("Ошибка контрольной суммы.", "Ошибка обновления", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -429,7 +436,7 @@ namespace BarracudaRDS {
                     UpdProgr.Value = Math.Min(i + 2 * 256 + 16, firmware.Count);
                 }
                 BLTCPanswer = TransmitPacket(CommType.INIT_FIRMWARE, " ");
-                if ((byte)BLTCPanswer[0] != (byte)StatusType.ACK) {
+                if (BLTCPanswer.Length > 0 && (byte)BLTCPanswer[0] != (byte)StatusType.ACK) {
                     MessageBox.Show("Ошибка инициализации прошивки.\nКод - " + ((byte)BLTCPanswer[0]).ToString(), "Ошибка обновления", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }

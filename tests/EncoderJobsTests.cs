@@ -34,6 +34,10 @@ namespace BarracudaRDS.Tests {
 
             Assert.Equal(Ack, this.tcp.TransmitPacket(CommType.WR_PS, Encoding.ASCII.GetBytes("STATION1")));
             Assert.Equal("STATION1", this.tcp.TransmitPacket(CommType.RD_PS, new byte[0]));
+
+            // Nothing listens there: the answer is empty, not the last ACK.
+            this.tcp.server = "127.0.0.2";
+            Assert.Equal("", ClosingMessageBoxes(() => this.tcp.TransmitPacket(CommType.RD_TEXT, "")));
         }
 
         [Fact]
@@ -65,6 +69,12 @@ namespace BarracudaRDS.Tests {
 
             Assert.Equal(image, this.encoder.Flash.ToArray());
             Assert.Equal(bar.Maximum, bar.Value);
+
+            // No encoder at the address: the update stops at the erase and sends nothing.
+            this.tcp.server = "127.0.0.2";
+            bar.Value = 0;
+            ClosingMessageBoxes(() => { this.tcp.FirmwareUpdater(bar); return 0; });
+            Assert.Equal(0, bar.Value);
         }
 
         [Fact]
@@ -89,6 +99,20 @@ namespace BarracudaRDS.Tests {
             BarrSerial read = new BarrSerial();
             read.MessageParser(answer.ToArray());
             Assert.Equal(packet, read.RDSMessageForm());
+        }
+
+        /// <summary>
+        /// Runs the call while a timer on this thread closes the error boxes it shows.
+        /// </summary>
+        private static T ClosingMessageBoxes<T>(Func<T> call) {
+            using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 }) {
+                timer.Tick += (sender, e) => {
+                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                        form.Close();
+                };
+                timer.Start();
+                return call();
+            }
         }
 
         [Fact]
