@@ -244,9 +244,6 @@ namespace BarracudaRDS {
             try {
                 TcpClient client = new TcpClient(server, port);
                 NetworkStream stream = client.GetStream();
-                StreamReader reader = new StreamReader(stream);
-                StreamWriter writer = new StreamWriter(stream);
-                writer.AutoFlush = true;
 
                 stream.Write(TCPPacket.TXBuffer, 0, TCPPacket.TXBuffLen);        // ОТПРАВЛЯЕМ ДАННЫЕ НА СТОРОНУ КЛИЕНТА
 
@@ -291,9 +288,6 @@ namespace BarracudaRDS {
             TcpClient client = new TcpClient(server, port);
                 
                 NetworkStream stream = client.GetStream();
-                StreamReader reader = new StreamReader(stream);
-                StreamWriter writer = new StreamWriter(stream);
-                writer.AutoFlush = true;
 
                 stream.Write(sendData, 0, sendData.Length);        // Writing data to client
 
@@ -312,12 +306,9 @@ namespace BarracudaRDS {
          * METHOD FOR WRITING MESSAGE
          */
         public string BarrWrite(string messageTCP) {
-            byte[] sendData = new byte[256];
+            byte[] sendData;
                 TcpClient client = new TcpClient(server, port);
                 NetworkStream stream = client.GetStream();
-                StreamReader reader = new StreamReader(stream);
-                StreamWriter writer = new StreamWriter(stream);
-                writer.AutoFlush = true;
 
                 sendData = Encoding.UTF8.GetBytes(messageTCP);
 
@@ -367,8 +358,6 @@ namespace BarracudaRDS {
         /// </summary>
         public string FirmwareRead() {
             byte[] firmwareHeader = null;
-            string BLstrFileName;
-            string header;
             // Displays an OpenFileDialog so the user can select a firmware file  
             using (OpenFileDialog openFileDialog1 = new OpenFileDialog()) {
                 openFileDialog1.InitialDirectory = @"e:\Barracuda_NEW\Barracuda_722_v1\EWARM\Barracuda_722_v1\Exe\";
@@ -377,7 +366,6 @@ namespace BarracudaRDS {
                 openFileDialog1.RestoreDirectory = true;
 
                 if (openFileDialog1.ShowDialog() == DialogResult.OK) {  // Check that the user clicked OK  
-                    BLstrFileName = openFileDialog1.FileName;
                     Stream myStream = openFileDialog1.OpenFile();
                     using (BinaryReader reader = new BinaryReader(myStream)) {
                         firmwareHeader = reader.ReadBytes(8);
@@ -393,8 +381,7 @@ namespace BarracudaRDS {
             if (firmwareHeader == null)
                 return "";
 
-            header = Encoding.UTF8.GetString(firmwareHeader, 0, firmwareHeader.Length);
-            return header;
+            return Encoding.UTF8.GetString(firmwareHeader, 0, firmwareHeader.Length);
         }
 
         /// <summary>
@@ -404,7 +391,6 @@ namespace BarracudaRDS {
         public void FirmwareUpdater(ProgressBar UpdProgr) {
             string BLTCPanswer = "";
             byte test;
-            ASCIIEncoding tmpEnc = new ASCIIEncoding();
             BLTCPanswer = TransmitPacket(CommType.ERASE_SECTOR, " ");
             if (BLTCPanswer.Length == 0)
                 return;
