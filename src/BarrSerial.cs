@@ -144,12 +144,12 @@ namespace BarracudaRDS {
             this.PS_len = Paket[PacketIndex++];
             this.PS_Index = Paket[PacketIndex++];
             // ПРИСВАИВАЕМ ЧАСТОТЫ АВТОПОИСКА (AF_Value)
-            this.AF_Value[0] = (ushort)(Paket[PacketIndex++] + (ushort)Paket[PacketIndex++] * 256);
-            this.AF_Value[1] = (ushort)(Paket[PacketIndex++] + (ushort)Paket[PacketIndex++] * 256);
-            this.AF_Value[2] = (ushort)(Paket[PacketIndex++] + (ushort)Paket[PacketIndex++] * 256);
-            this.AF_Value[3] = (ushort)(Paket[PacketIndex++] + (ushort)Paket[PacketIndex++] * 256);
+            this.AF_Value[0] = (ushort)(Paket[PacketIndex++] + Paket[PacketIndex++] * 256);
+            this.AF_Value[1] = (ushort)(Paket[PacketIndex++] + Paket[PacketIndex++] * 256);
+            this.AF_Value[2] = (ushort)(Paket[PacketIndex++] + Paket[PacketIndex++] * 256);
+            this.AF_Value[3] = (ushort)(Paket[PacketIndex++] + Paket[PacketIndex++] * 256);
             // ПРИСВАИВАЕМ ДАННЫЕ КОДЕРА В ТАБЛИЦЕ D0
-            this.PI_Code = (ushort)(Paket[PacketIndex++] + (ushort)Paket[PacketIndex++] * 256);
+            this.PI_Code = (ushort)(Paket[PacketIndex++] + Paket[PacketIndex++] * 256);
             this.PTY_Code = Paket[PacketIndex++];
             this.TP_Code = Paket[PacketIndex++];
             this.TA_Code = Paket[PacketIndex++];

@@ -200,7 +200,7 @@ namespace BarracudaRDS {
         /// stays inside RXBuffer.
         /// </summary>
         private int ResponsePayloadLength() {
-            return Math.Min((int)TCPPacket.RXBuffer[2], TCPPacket.RXBuffer.Length - 3);
+            return Math.Min(TCPPacket.RXBuffer[2], TCPPacket.RXBuffer.Length - 3);
         }
 
         /* GetDefaultGateway
