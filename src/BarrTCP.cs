@@ -390,12 +390,12 @@ namespace BarracudaRDS {
         /// </summary>
         public void FirmwareUpdater(ProgressBar UpdProgr) {
             string BLTCPanswer = "";
-            byte test;
+            byte status;
             BLTCPanswer = TransmitPacket(CommType.ERASE_SECTOR, " ");
             if (BLTCPanswer.Length == 0)
                 return;
-            test = (byte)BLTCPanswer[0];
-            if (test == (byte)StatusType.FLASH_ERASE_ERROR) {
+            status = (byte)BLTCPanswer[0];
+            if (status == (byte)StatusType.FLASH_ERASE_ERROR) {
                 MessageBox.Show("Ошибка стирания памяти.\nКод - " + ((byte)BLTCPanswer[0]).ToString(), "Ошибка обновления", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             else {
@@ -410,12 +410,12 @@ namespace BarracudaRDS {
                     }
                     if (BLTCPanswer.Length == 0)
                         return;
-                    test = (byte)BLTCPanswer[0];
-                    if (test == (byte)StatusType.CRC_ERROR) {
+                    status = (byte)BLTCPanswer[0];
+                    if (status == (byte)StatusType.CRC_ERROR) {
                         MessageBox.Show("Ошибка контрольной суммы.", "Ошибка обновления", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return;
                     }
-                    else if (test == (byte)StatusType.FLASH_WRITE_ERROR) {
+                    else if (status == (byte)StatusType.FLASH_WRITE_ERROR) {
                         MessageBox.Show("Ошибка записи.", "Ошибка обновления", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return;
                     }
