@@ -306,11 +306,10 @@ namespace BarracudaRDS {
          * METHOD FOR WRITING MESSAGE
          */
         public string BarrWrite(string messageTCP) {
-            byte[] sendData;
                 TcpClient client = new TcpClient(server, port);
                 NetworkStream stream = client.GetStream();
 
-                sendData = Encoding.UTF8.GetBytes(messageTCP);
+                byte[] sendData = Encoding.UTF8.GetBytes(messageTCP);
 
                 stream.Write(sendData, 0, sendData.Length);        // Writing data to client
 
